@@ -1,5 +1,3 @@
-using ICAD;
-using static ICADAutoFasten.NativeMethods;
 using System.Media;
 using System.Drawing.Imaging;
 using Newtonsoft.Json;

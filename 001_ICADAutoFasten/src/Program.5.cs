@@ -13,7 +13,7 @@ namespace ICADAutoFasten
         /// <summary>
         /// Swallows every exception, so a failure and a real defaultValue cannot be told apart.
         /// </summary>
-        private static object TryGet(Func<object> action, object defaultValue = null)
+        private static T TryGet<T>(Func<T> action, T defaultValue = default)
         {
             try
             {

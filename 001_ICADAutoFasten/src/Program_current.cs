@@ -1,4 +1,3 @@
-using RALMEDORUtil;
 using Newtonsoft.Json;
 using sxnet;
 using System;
