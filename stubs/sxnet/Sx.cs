@@ -226,7 +226,7 @@ namespace sxnet
     /// </summary>
     public class SxFileMachinePart
     {
-        [JsonProperty("name")] private string _name;
+        [JsonProperty("name")] private string _name = "";
         [JsonProperty("vars")] private string[] _vars = new string[0];
         [JsonProperty("patterns")] private Dictionary<string, double[]> _patterns = new Dictionary<string, double[]>();
 
