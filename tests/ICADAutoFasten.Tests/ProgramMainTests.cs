@@ -12,13 +12,15 @@ namespace ICADAutoFasten.Tests
     {
         private static int Count(string log, string text) => Regex.Matches(log, Regex.Escape(text)).Count;
 
+        private static void Press(Form form, string button) => TestModel.Find<Button>(form, b => b.Text == button).PerformClick();
+
         [Fact]
         public void SampleRunPlacesTheBoltsAndASecondRunSkipsThem()
         {
             string model = TestModel.CopySample();
             var guides = new List<Form>();
 
-            string log = TestModel.RunTool(form => { guides.Add(form); form.DialogResult = DialogResult.OK; });
+            string log = TestModel.RunTool(form => { guides.Add(form); Press(form, "OK"); });
 
             var guide = Assert.IsType<ExecutionGuideDialog>(Assert.Single(guides));
             Assert.StartsWith("実行対象の確認 (v", guide.Text);
@@ -29,7 +31,7 @@ namespace ICADAutoFasten.Tests
             Assert.Equal(1, Count(log, "既存ボルトと重複するためスキップ"));
             Assert.Equal(5, TestModel.Parts(model).Count);
 
-            log = TestModel.RunTool(form => form.DialogResult = DialogResult.OK);
+            log = TestModel.RunTool(form => Press(form, "OK"));
 
             Assert.Equal(0, Count(log, "[OK] 配置完了"));
             Assert.Equal(3, Count(log, "既存ボルトと重複するためスキップ"));
@@ -41,7 +43,7 @@ namespace ICADAutoFasten.Tests
         {
             string model = TestModel.CopySample();
 
-            string log = TestModel.RunTool(form => form.DialogResult = DialogResult.Cancel);
+            string log = TestModel.RunTool(form => Press(form, "キャンセル"));
 
             Assert.Contains("実行前ダイアログでキャンセルされました。", log);
             Assert.DoesNotContain("穴情報を取得中", log);
@@ -61,7 +63,7 @@ namespace ICADAutoFasten.Tests
 
             TestModel.Write(new long[0], TestModel.Plate(1, "上板", 10, 20, new object[0]));
             shown.Clear();
-            log = TestModel.RunTool(form => { shown.Add(form.Text); form.DialogResult = DialogResult.OK; form.Close(); });
+            log = TestModel.RunTool(form => { shown.Add(form.Text); Press(form, "OK"); });
 
             Assert.Equal(2, shown.Count);
             Assert.Equal("ICADAutoFasten", shown[1]);
@@ -93,7 +95,7 @@ namespace ICADAutoFasten.Tests
                 }
                 else
                 {
-                    form.DialogResult = DialogResult.OK;
+                    Press(form, "OK");
                 }
             });
 

@@ -125,21 +125,34 @@ namespace ICADAutoFasten.Tests
 
         /// <summary>
         /// Runs the action, handing each form that it shows to answer once, while the form's own
-        /// message loop runs.
+        /// message loop runs. A form whose answer fails is closed, and the failure rethrown.
         /// </summary>
         public static void AnswerDialogs(Action<Form> answer, Action run)
         {
             var handled = new HashSet<Form>();
+            Exception failure = null;
             using (var timer = new Timer { Interval = 200 })
             {
                 timer.Tick += (_, __) =>
                 {
                     foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && handled.Add(f)).ToList())
-                        answer(form);
+                    {
+                        try
+                        {
+                            answer(form);
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = failure ?? ex;
+                            form.Close();
+                        }
+                    }
                 };
                 timer.Start();
                 run();
             }
+            if (failure != null)
+                throw failure;
         }
 
         public static IEnumerable<Control> AllControls(Control parent) =>
