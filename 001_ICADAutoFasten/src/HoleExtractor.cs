@@ -279,7 +279,7 @@ namespace ICADAutoFasten
                     Console.WriteLine($"  [Error] 個別解析失敗: {ex.Message}");
                 }
             }
-            bool IsMatch(List<string> list, string target) => list.Exists(alias => string.Equals(alias, target, StringComparison.OrdinalIgnoreCase));
+            bool IsMatch(List<string> list, string target) => list.Exists(alias => string.Equals(alias, target, StringComparison.Ordinal));
             Console.WriteLine($"  [TIME] detail analysis loop: {detailAnalysisSw.ElapsedMilliseconds} ms");
             Console.WriteLine($"  [TIME] hole extraction total(inner): {totalSw.ElapsedMilliseconds} ms");
 

@@ -38,7 +38,7 @@ namespace ICADAutoFasten.Tests
             TestModel.Write(new long[] { 1 }, TestModel.Plate(1, "板", 0, 10, new[]
             {
                 TestModel.Hole("皿穴", "", 10, 10, 10, true, ("d", 5.5), ("Ds", 10.4), ("t", 2.7)),
-                TestModel.Hole("ねじ穴", "M5", 30, 10, 10, false, ("d", 5), ("ねじ深さ", 10), ("a", 4.2)),
+                TestModel.Hole("ねじ穴", "M5", 30, 10, 10, false, ("d", 5), ("ねじ深さ", 10), ("d1", 4.2)),
                 TestModel.Hole("穴", "", 50, 10, 10, true),
                 TestModel.Hole("キリ穴", "", 10, 10, 10, true, ("d", 6.6)),
                 TestModel.Hole("穴", "", 70, 10, 10, true, ("径", 3.4))
@@ -51,6 +51,7 @@ namespace ICADAutoFasten.Tests
             Assert.Equal(new[] { "M5", "M5", "M3" }, holes.Select(h => h.NominalSize));
             Assert.Equal(10.4, holes[0].CountersinkDiameter);
             Assert.Equal(2.7, holes[0].CountersinkDepth);
+            Assert.Equal(5.0, holes[1].Diameter);
             Assert.Equal(10.0, holes[1].Depth);
             Assert.Equal(4.2, holes[1].PilotDiameter);
             Assert.Equal(3.4, holes[2].Diameter);
