@@ -48,7 +48,8 @@ namespace ICADAutoFasten
             if (preferPositionField)
             {
                 // With the flag set, a missing pos gives null rather than falling back to the
-                // coordinate system origin.
+                // coordinate system origin: the caller reads that origin in its second pass, after
+                // every candidate's pos.
                 return TryReadPoint(TryGet(() => ((dynamic)detail).pos, null));
             }
 

@@ -211,15 +211,19 @@ namespace ICADAutoFasten
 
             for (int i = 1; i < sortedEntries.Count; i++)
             {
-                var previous = sortedEntries[i - 1];
                 var current = sortedEntries[i];
-                // Sorted by MinDia, so an entry overlaps when it starts at or before the previous
-                // entry's MaxDia. Touching bounds such as [3, 4] and [4, 5] also count, because
-                // ResolveSizeFromDiameter treats both bounds as inclusive.
-                if (current.MinDia <= previous.MaxDia)
+                for (int j = 0; j < i; j++)
                 {
-                    yield return $"size_map の範囲が重複しています: {previous.Size} [{previous.MinDia}, {previous.MaxDia}] / " +
-                                 $"{current.Size} [{current.MinDia}, {current.MaxDia}]";
+                    var previous = sortedEntries[j];
+                    // Sorted by MinDia, so an entry overlaps an earlier one when it starts at or
+                    // before that entry's MaxDia; every earlier entry is checked, since a wide range
+                    // can contain several later ones. Touching bounds such as [3, 4] and [4, 5] also
+                    // count, because ResolveSizeFromDiameter treats both bounds as inclusive.
+                    if (current.MinDia <= previous.MaxDia)
+                    {
+                        yield return $"size_map の範囲が重複しています: {previous.Size} [{previous.MinDia}, {previous.MaxDia}] / " +
+                                     $"{current.Size} [{current.MinDia}, {current.MaxDia}]";
+                    }
                 }
             }
         }

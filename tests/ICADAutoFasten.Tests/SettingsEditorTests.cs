@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -42,6 +43,24 @@ namespace ICADAutoFasten.Tests
 
             Assert.Equal(Normalized(TestModel.ShippedSettings), Normalized(path));
             Assert.Equal("stubs/sxnet/parts", JsonConvert.DeserializeObject<BoltPlacementConfig>(File.ReadAllText(path)).BoltDir);
+
+            // On a comma-decimal locale, "0,25" is read in that locale, not as 25.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    Call(form, "LoadConfig", path);
+                    Field<TextBox>(form, "_coordTolTextBox").Text = "0,25";
+                    Call(form, "SaveConfig");
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(0.25, JsonConvert.DeserializeObject<BoltPlacementConfig>(File.ReadAllText(path)).CoordTol);
         }
 
         [Fact]

@@ -824,8 +824,9 @@ namespace SettingsEditor
         {
             double value;
             // The invariant culture is tried first, so "2.5" parses as 2.5 whatever the Windows
-            // locale is. The current culture is only a second attempt.
-            if (double.TryParse(textBox.Text.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
+            // locale is. It takes no thousands separator, so a comma-decimal "0,5" is left to the
+            // current culture, the second attempt.
+            if (double.TryParse(textBox.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
                 return value;
             }
