@@ -48,8 +48,7 @@ namespace ICADAutoFasten
             if (preferPositionField)
             {
                 // With the flag set, a missing pos gives null rather than falling back to the
-                // coordinate system origin: the caller reads that origin in its second pass, after
-                // every candidate's pos.
+                // coordinate system origin.
                 return TryReadPoint(TryGet(() => ((dynamic)detail).pos, null));
             }
 
