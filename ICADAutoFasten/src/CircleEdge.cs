@@ -1,9 +1,3 @@
-using System.Media;
-using System.Drawing.Imaging;
-using Newtonsoft.Json;
-using Microsoft.Win32.SafeHandles;
-using System.Windows.Forms;
-
 namespace ICADAutoFasten
 {
     /// <summary>

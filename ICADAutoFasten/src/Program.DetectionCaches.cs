@@ -1,13 +1,4 @@
 using System.Collections.Generic;
-using System.Media;
-
-using sxnet;
-using System.Runtime.CompilerServices;
-using System.Collections.Concurrent;
-using Microsoft.CSharp.RuntimeBinder;
-using Newtonsoft.Json;
-using System.Windows.Forms;
-using System.Drawing.Imaging;
 
 namespace ICADAutoFasten
 {
@@ -32,7 +23,6 @@ namespace ICADAutoFasten
             /// </summary>
             public dynamic Extent { get; set; }
         }
-
 
     }
 }

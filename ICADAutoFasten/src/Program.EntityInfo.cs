@@ -1,15 +1,4 @@
 using System.Collections.Generic;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Linq.Expressions;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
-using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Serialization;
 using sxnet;
 
 namespace ICADAutoFasten

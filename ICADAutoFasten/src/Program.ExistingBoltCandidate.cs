@@ -1,8 +1,6 @@
 using sxnet;
 using System;
 using System.Linq;
-using System.Windows.Forms;
-using Newtonsoft.Json;
 
 namespace ICADAutoFasten
 {    

@@ -1,12 +1,7 @@
-using Newtonsoft.Json;
 using sxnet;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
-using System.Windows.Forms;
-using static ICADAutoFasten.Program;
-
 
 namespace ICADAutoFasten
 {

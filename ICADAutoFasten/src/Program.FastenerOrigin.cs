@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using sxnet;
-using Microsoft.Win32;
-using Newtonsoft.Json;
 
 namespace ICADAutoFasten
 {

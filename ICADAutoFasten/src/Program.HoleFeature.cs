@@ -1,9 +1,6 @@
 using sxnet;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using Newtonsoft.Json;
-using System.Windows.Forms;
 using System.Collections;
 
 namespace ICADAutoFasten

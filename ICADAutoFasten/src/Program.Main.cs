@@ -2,9 +2,7 @@ using sxnet;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 
 namespace ICADAutoFasten
 {

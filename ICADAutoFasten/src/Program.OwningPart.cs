@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-
 namespace ICADAutoFasten
 {
     public partial class Program

@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using Newtonsoft.Json;
-
 namespace ICADAutoFasten
 {
     public partial class Program

@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-using sxnet;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -2,14 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Drawing;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using sxnet;
-using Newtonsoft.Json;
 
 namespace ICADAutoFasten {
 	public partial class Program {

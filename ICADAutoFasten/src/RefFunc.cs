@@ -1,11 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Windows.Forms;
-using System.IO.Compression;
-using Microsoft.Win32;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using System.IO.Pipes;
-
 /// <summary>
 /// Func-like delegate whose fourth argument is passed by ref.
 /// </summary>
