@@ -402,7 +402,7 @@ namespace ICADAutoFasten
                         totalCircles++;
                         // A missing or non-positive radius skips the edge, because such an edge
                         // cannot be matched by diameter.
-                        double radius = (double)TryGet(() => (double)geom.radius, -1.0);
+                        double radius = TryGet(() => (double)geom.radius, -1.0);
                         if (radius <= 0) continue;
 
                         var centerCalcSw = Stopwatch.StartNew();
@@ -412,9 +412,9 @@ namespace ICADAutoFasten
 
                         double[] center = new[]
                         {
-                            (double)TryGet(() => (double)cpFromGeom.x, 0.0),
-                            (double)TryGet(() => (double)cpFromGeom.y, 0.0),
-                            (double)TryGet(() => (double)cpFromGeom.z, 0.0)
+                            TryGet(() => (double)cpFromGeom.x, 0.0),
+                            TryGet(() => (double)cpFromGeom.y, 0.0),
+                            TryGet(() => (double)cpFromGeom.z, 0.0)
                         };
 
                         cache.Add(new CircleEdgeInfo

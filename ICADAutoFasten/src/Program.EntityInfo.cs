@@ -10,54 +10,40 @@ namespace ICADAutoFasten
 		/// </summary>
 		private static string DescribeSelectedEntity(dynamic selected)
 		{
-			dynamic entity = Program.NormalizeSelectedEntity(selected);
-			bool flag = entity == null;
-			string result;
-			if (flag)
+			dynamic entity = NormalizeSelectedEntity(selected);
+			if (entity == null)
 			{
-				result = "null";
+				return "null";
 			}
-			else
-			{
-				string type = Program.TryGet<dynamic>(() => entity.GetType().FullName, "(unknown)");
-				dynamic inf = Program.TryGet<dynamic>(() => entity.getInf(), null);
-				string kind = (inf != null) ? Program.TryGet<dynamic>(() => inf.kind.ToString(), "?") : "?";
-				// A missing or unconvertible ID becomes 0, so 0 also means "no id"; it is the same
-				// fallback GetEntityId returns for a null entity.
-				long id = Program.TryGet<dynamic>(() => (long)entity.ID, 0L);
-				result = string.Format("type={0}, kind={1}, id={2}", type, kind, id);
-			}
-			return result;
+			string type = TryGet<dynamic>(() => entity.GetType().FullName, "(unknown)");
+			dynamic inf = TryGet<dynamic>(() => entity.getInf(), null);
+			string kind = (inf != null) ? TryGet<dynamic>(() => inf.kind.ToString(), "?") : "?";
+			// A missing or unconvertible ID becomes 0, so 0 also means "no id"; it is the same
+			// fallback GetEntityId returns for a null entity.
+			long id = TryGet<dynamic>(() => (long)entity.ID, 0L);
+			return string.Format("type={0}, kind={1}, id={2}", type, kind, id);
 		}
 
 		private static long GetEntityId(dynamic entity)
 		{
-			entity = Program.NormalizeSelectedEntity(entity);
-			bool flag = entity == null;
-			long result;
-			if (flag)
+			entity = NormalizeSelectedEntity(entity);
+			if (entity == null)
 			{
-				result = 0L;
+				return 0L;
 			}
-			else
-			{
-				result = Program.TryGet<dynamic>(() => (long)entity.ID, 0L);
-			}
-			return result;
+			return TryGet<dynamic>(() => (long)entity.ID, 0L);
 		}
 
 		private static void AddAllParts(List<SxEntPart> targetParts)
 		{
-			dynamic wf = Program.TryGet<dynamic>(() => SxWF.getActive(), null);
-			dynamic parts = Program.TryGet<dynamic>(() => wf?.getPartList(), null);
-			bool flag = parts == null;
-			if (!flag)
+			dynamic wf = TryGet<dynamic>(() => SxWF.getActive(), null);
+			dynamic parts = TryGet<dynamic>(() => wf?.getPartList(), null);
+			if (parts != null)
 			{
 				List<object> expandedParts = new List<object>();
 				// getPartList may return an array or a single object; both are flattened into one
 				// list so the type filter below handles them the same way.
-				bool flag2 = parts.GetType().IsArray;
-				if (flag2)
+				if (parts.GetType().IsArray)
 				{
 					foreach (dynamic item in parts)
 					{
@@ -73,8 +59,7 @@ namespace ICADAutoFasten
 					// Entries that are not SxEntPart are skipped silently, so targetParts only
 					// ever gains parts and stays unchanged when no workspace is active.
 					SxEntPart part = obj as SxEntPart;
-					bool flag3 = part != null;
-					if (flag3)
+					if (part != null)
 					{
 						targetParts.Add(part);
 					}

@@ -45,7 +45,7 @@ namespace ICADAutoFasten
                 }
             }
 
-            extent = TryGet(() => ((SxEnt)part).getExtent(), null);
+            extent = TryGet(() => part.getExtent(), null);
             if (extent == null)
             {
                 return CacheExistingBoltCandidate(entityId, false, null);

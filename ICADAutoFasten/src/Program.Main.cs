@@ -158,7 +158,7 @@ namespace ICADAutoFasten
                                     // below always works on a list.
                                     if (nearby.GetType().IsArray)
                                     {
-                                        foreach (var itemObj in (Array)nearby)
+                                        foreach (var itemObj in nearby)
                                         {
                                             nearbyList.Add(itemObj);
                                         }

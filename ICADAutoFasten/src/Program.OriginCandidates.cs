@@ -51,13 +51,7 @@ namespace ICADAutoFasten
                 return TryReadPoint(TryGet(() => ((dynamic)detail).pos, null));
             }
 
-            double[] anchor = TryReadPoint(TryGet(() => ((dynamic)((dynamic)detail).cs).org, null));
-            if (anchor != null)
-            {
-                return anchor;
-            }
-
-            return null;
+            return TryReadPoint(TryGet(() => ((dynamic)detail).cs.org, null));
         }
 
         private static bool AddDistinctPosition(List<double[]> positions, List<string> positionSources, double[] position, double tol, string source)

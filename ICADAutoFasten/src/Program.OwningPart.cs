@@ -17,46 +17,46 @@ namespace ICADAutoFasten
             if (entity is sxnet.SxEntPart p) return p;
 
             // 2) entity may expose getPart()
-            dynamic part = TryGet(() => (sxnet.SxEntPart)((dynamic)entity).getPart());
+            dynamic part = TryGet(() => (sxnet.SxEntPart)entity.getPart());
             if (part != null) return part;
 
             // 3) entity may expose getRPart()
-            dynamic rpart = TryGet(() => ((dynamic)entity).getRPart());
+            dynamic rpart = TryGet(() => entity.getRPart());
             if (rpart != null)
             {
-                part = TryGet(() => (sxnet.SxEntPart)((dynamic)rpart).getPart());
+                part = TryGet(() => (sxnet.SxEntPart)rpart.getPart());
                 if (part != null) return part;
             }
 
             // 4) getParent() on the entity, then on its RPart
-            dynamic parentObj = TryGet(() => (sxnet.SxEntPart)((dynamic)entity).getParent());
+            dynamic parentObj = TryGet(() => (sxnet.SxEntPart)entity.getParent());
             if (parentObj != null) return parentObj;
 
             // rpart may be null here when getRPart failed; the call then throws inside TryGet and
             // is treated as no result.
-            dynamic parent = TryGet(() => (sxnet.SxEntPart)((dynamic)rpart).getParent());
+            dynamic parent = TryGet(() => (sxnet.SxEntPart)rpart.getParent());
             if (parent != null) return parent;
 
             // 5) Some expose getBody()
-            dynamic body = TryGet(() => ((dynamic)entity).getBody());
+            dynamic body = TryGet(() => entity.getBody());
             if (body != null)
             {
-                part = TryGet(() => (sxnet.SxEntPart)((dynamic)body).getPart());
+                part = TryGet(() => (sxnet.SxEntPart)body.getPart());
                 if (part != null) return part;
 
-                dynamic bodyRPart = TryGet(() => ((dynamic)body).getRPart());
+                dynamic bodyRPart = TryGet(() => body.getRPart());
                 if (bodyRPart != null)
                 {
-                    part = TryGet(() => (sxnet.SxEntPart)((dynamic)bodyRPart).getPart());
+                    part = TryGet(() => (sxnet.SxEntPart)bodyRPart.getPart());
                     if (part != null) return part;
                 }
             }
 
             // 6) Sometimes entity is a wrapper that points to an underlying face
-            dynamic face = TryGet(() => ((dynamic)entity).getFace());
+            dynamic face = TryGet(() => entity.getFace());
             if (face != null)
             {
-                part = TryGet(() => (sxnet.SxEntPart)((dynamic)face).getPart());
+                part = TryGet(() => (sxnet.SxEntPart)face.getPart());
                 if (part != null) return part;
             }
 

@@ -37,8 +37,7 @@ namespace ICADAutoFasten {
 				ContainsFastenerKeyword(TryGet(() => (string)((dynamic)p).name, ""))
 			) return true;
 
-			object matchedEntity;
-			return IsExistingBoltCandidate(p, out matchedEntity);
+			return IsExistingBoltCandidate(p, out _);
 		}
 
 		static bool IsFastenerEntity(dynamic entity) {
@@ -85,8 +84,8 @@ namespace ICADAutoFasten {
 				if (isFastener) return true;
 
 				var boltSw = Stopwatch.StartNew();
-				object matchedEntity;
-				bool isExistingBolt = IsExistingBoltCandidate(p, out matchedEntity);
+				object extent;
+				bool isExistingBolt = IsExistingBoltCandidate(p, out extent);
 				boltSw.Stop();
 				existingBoltTicks += boltSw.ElapsedTicks;
 				if (isExistingBolt) return true;

@@ -95,8 +95,7 @@ namespace ICADAutoFasten
 
                     var pClear = closestPair.Item1;
                     var pTap = closestPair.Item2;
-                    double pointDistSq = DistSq(pClear, pTap);
-                    double endDist = Math.Sqrt(pointDistSq);
+                    double endDist = Math.Sqrt(DistSq(pClear, pTap));
                     if (endDist > _maxAxialDist) continue;
 
                     var match = new BoltMatch(clearance, tap);
@@ -235,8 +234,6 @@ namespace ICADAutoFasten
             match.FinalZVector[1] = finalZ[1];
             match.FinalZVector[2] = finalZ[2];
 
-            double dValueThinPlate = _thinPlateThreshold;
-            double dValueFactor = _standardThreadEngagementRatio;
             double effectiveDrillDepth = Math.Sqrt(DistSq(pHead, pClear));
             // An unknown or non-positive tap diameter falls back to 6.
             double tapDiameter = tap.Diameter > 0.0 ? tap.Diameter : 6.0;
@@ -244,7 +241,7 @@ namespace ICADAutoFasten
 
             // A through tap no deeper than diameter times the thin-plate threshold counts as thin;
             // e.g. diameter 6 and threshold 0.5 means depth up to 3.
-            bool isThinPlate = tap.IsThrough && tap.Depth > 0.0 && tap.Depth <= tapDiameter * dValueThinPlate;
+            bool isThinPlate = tap.IsThrough && tap.Depth > 0.0 && tap.Depth <= tapDiameter * _thinPlateThreshold;
             double thinPlateAdditionalLength = isThinPlate ? _thinPlateThroughExtraMm : 0.0;
             // Unknown tap depth leaves engagement unbounded, so the diameter ratio alone decides
             // it.
@@ -253,7 +250,7 @@ namespace ICADAutoFasten
                 : double.PositiveInfinity;
             double defaultMaxEngagement = isThinPlate
                 ? knownHoleMaxEngagement
-                : tapDiameter * dValueFactor;
+                : tapDiameter * _standardThreadEngagementRatio;
             // Example: diameter 6, ratio 1.5, depth 12 gives min(9, 12) = 9; a thin through tap of
             // depth 3 gives 3 + 2 = 5.
             double targetThreadEngagement = Math.Min(defaultMaxEngagement, knownHoleMaxEngagement);
@@ -468,7 +465,7 @@ namespace ICADAutoFasten
             public double[] UnitAxis { get; set; }
             public double[] FarPoint { get; set; }
             public double[] EntryPoint { get; set; }
-            public System.Collections.Generic.List<double[]> Points { get; set; }
+            public List<double[]> Points { get; set; }
         }
     }
 }
