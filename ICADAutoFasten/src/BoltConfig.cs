@@ -385,9 +385,9 @@ namespace ICADAutoFasten
             {
                 // This fixed install directory is used only when bolt_dir is unset or does not
                 // exist.
-                string fallbackJbase = @"C:\ICADSX\JISPARTS\JIS\3D";
-                if (Directory.Exists(fallbackJbase))
-                    searchRoot = fallbackJbase;
+                string fallbackBoltDir = @"C:\ICADSX\JISPARTS\JIS\3D";
+                if (Directory.Exists(fallbackBoltDir))
+                    searchRoot = fallbackBoltDir;
             }
 
             if (string.IsNullOrWhiteSpace(searchRoot) || !Directory.Exists(searchRoot))

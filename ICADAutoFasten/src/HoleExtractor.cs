@@ -162,8 +162,8 @@ namespace ICADAutoFasten
                 try
                 {
                     string name = TryGet(() => (string)h.name, "none");
-                    string detail_name = TryGet(() => (string)h.detail_name, "");
-                    string combinedName = (name + " " + detail_name).Trim();
+                    string detailName = TryGet(() => (string)h.detail_name, "");
+                    string combinedName = (name + " " + detailName).Trim();
 
                     var hole = new HoleData
                     {
@@ -206,7 +206,7 @@ namespace ICADAutoFasten
                     // not block a later candidate at the same position.
                     if (seenOriginsForPart.Contains(originKey)) continue;
 
-                    hole.NominalSize = ExtractNominalSize(detail_name);
+                    hole.NominalSize = ExtractNominalSize(detailName);
                     if (string.IsNullOrEmpty(hole.NominalSize))
                         hole.NominalSize = ExtractNominalSize(combinedName);
                     hole.Type = DetermineHoleType(combinedName, hole.NominalSize, 0.0);
@@ -502,48 +502,48 @@ namespace ICADAutoFasten
             double targetDia = hole.Diameter;
             if (targetDia <= 0) return;
 
-            double[] zN = Normalize(hole.ZVector);
-            double axialTol = targetDia;
+            double[] unitAxis = Normalize(hole.ZVector);
+            double radialTol = targetDia;
 
             var candidates = new List<(double dist, double[] center)>();
 
-            foreach (var ge in GetCandidateEdgeGeoms(targetDia, eps))
+            foreach (var edge in GetCandidateEdgeGeoms(targetDia, eps))
             {
-                double r = ge.Radius;
+                double r = edge.Radius;
                 // Only circles whose diameter is within eps of the hole diameter qualify. Example:
                 // eps 0.1 and a hole diameter of 9.0 accept edge radii from 4.45 to 4.55.
                 if (Math.Abs(r * 2.0 - targetDia) > eps) continue;
 
-                double[] cC = ge.Center;
+                double[] center = edge.Center;
                 double[] vec = {
-                    cC[0] - hole.Origin[0],
-                    cC[1] - hole.Origin[1],
-                    cC[2] - hole.Origin[2]
+                    center[0] - hole.Origin[0],
+                    center[1] - hole.Origin[1],
+                    center[2] - hole.Origin[2]
                 };
 
                 // 軸方向成分
-                double axial = DotProduct(vec, zN);
+                double axial = DotProduct(vec, unitAxis);
                 double[] radial = {
-                    vec[0] - zN[0] * axial,
-                    vec[1] - zN[1] * axial,
-                    vec[2] - zN[2] * axial
+                    vec[0] - unitAxis[0] * axial,
+                    vec[1] - unitAxis[1] * axial,
+                    vec[2] - unitAxis[2] * axial
                 };
                 double radialDist = Math.Sqrt(radial[0]*radial[0] + radial[1]*radial[1] + radial[2]*radial[2]);
 
                 // The radial tolerance equals the hole diameter, so a circle centre may lie up to
                 // one diameter off the hole axis. Axial distance is not limited here.
-                if (radialDist > axialTol) continue;
+                if (radialDist > radialTol) continue;
 
-                if (ge.FaceNormal != null)
+                if (edge.FaceNormal != null)
                 {
-                    double cos = Math.Abs(DotProduct(Normalize(ge.FaceNormal), zN));
+                    double cos = Math.Abs(DotProduct(Normalize(edge.FaceNormal), unitAxis));
                     // Edges from BuildEdgeGeomCache always have a null FaceNormal, so this check
                     // applies only to entries built elsewhere.
                     if (cos <= 0.95) continue; // 面法線が穴軸とほぼ平行な円のみ採用
                 }
 
                 double dist = Math.Sqrt(vec[0]*vec[0] + vec[1]*vec[1] + vec[2]*vec[2]);
-                candidates.Add((dist, cC));
+                candidates.Add((dist, center));
             }
 
             if (candidates.Count == 0) return;

@@ -31,17 +31,17 @@ namespace ICADAutoFasten
 
             string partName = TryGet(() => (string)((dynamic)part).name, "");
             bool hasFastenerKeyword = ContainsFastenerKeyword(partName);
-            int ekCatID = TryGet(() => (int)((dynamic)part).Type, -1);
+            int categoryId = TryGet(() => (int)((dynamic)part).Type, -1);
 
             // When the Type property is unavailable, falls back to the info object's type, then
             // its kind.
-            if (ekCatID < 0)
+            if (categoryId < 0)
             {
                 dynamic inf = TryGet(() => ((dynamic)part).getInf(), null);
                 if (inf != null)
                 {
                     int kind = TryGet(() => (int)inf.kind, -1);
-                    ekCatID = TryGet(() => (int)inf.type, kind);
+                    categoryId = TryGet(() => (int)inf.type, kind);
                 }
             }
 
@@ -51,17 +51,17 @@ namespace ICADAutoFasten
                 return CacheExistingBoltCandidate(entityId, false, null);
             }
 
-            double[] xDeltas =
+            double[] axisLengths =
             [
                 Math.Abs((double)extent.x.max - (double)extent.x.min),
                 Math.Abs((double)extent.y.max - (double)extent.y.min),
                 Math.Abs((double)extent.z.max - (double)extent.z.min)
             ];
 
-            double maxDim = xDeltas.Max();
+            double maxDim = axisLengths.Max();
             // Zero-thickness axes are ignored so a flat part does not divide by zero; if all three
             // are zero, minDim stays 0.
-            double minDim = xDeltas.Where((double d) => d > 0.000001).DefaultIfEmpty(0).Min();
+            double minDim = axisLengths.Where((double d) => d > 0.000001).DefaultIfEmpty(0).Min();
 
             if (minDim <= 0)
             {
@@ -82,7 +82,7 @@ namespace ICADAutoFasten
                 minDim <= 12.0;
 
             // Category ids of 80 or more skip the name and shape checks.
-            if (ekCatID < 80 && !hasFastenerKeyword && !hasAxisLikeProfile && !hasBoltScaleProfile)
+            if (categoryId < 80 && !hasFastenerKeyword && !hasAxisLikeProfile && !hasBoltScaleProfile)
             {
                 return CacheExistingBoltCandidate(entityId, false, extent);
             }

@@ -82,23 +82,23 @@ namespace ICADAutoFasten
                     continue;
 
                 Stopwatch classifyTimer = Stopwatch.StartNew();
-                long resolveTimeMs;
-                long fastenerPartMs;
-                long existingBoltMs;
-                bool isExistingBoltByDetail = IsFastenerEntityDetailed(candidate, out resolveTimeMs, out fastenerPartMs, out existingBoltMs);
+                long candidateResolveTicks;
+                long candidateFastenerPartTicks;
+                long candidateExistingBoltTicks;
+                bool isExistingBoltByDetail = IsFastenerEntityDetailed(candidate, out candidateResolveTicks, out candidateFastenerPartTicks, out candidateExistingBoltTicks);
                 classifyTimer.Stop();
                 classifyTicks += classifyTimer.ElapsedTicks;
-                resolveTicks += resolveTimeMs;
-                fastenerPartTicks += fastenerPartMs;
-                existingBoltTicks += existingBoltMs;
+                resolveTicks += candidateResolveTicks;
+                fastenerPartTicks += candidateFastenerPartTicks;
+                existingBoltTicks += candidateExistingBoltTicks;
                 classifyCount++;
                 // These counts include only classification steps that reported a nonzero time, so
                 // each can be lower than the classify count.
-                if (resolveTimeMs > 0)
+                if (candidateResolveTicks > 0)
                     resolveCount++;
-                if (fastenerPartMs > 0)
+                if (candidateFastenerPartTicks > 0)
                     fastenerPartCount++;
-                if (existingBoltMs > 0)
+                if (candidateExistingBoltTicks > 0)
                     existingBoltCount++;
                 if (!isExistingBoltByDetail)
                     continue;

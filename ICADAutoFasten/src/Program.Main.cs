@@ -246,13 +246,13 @@ namespace ICADAutoFasten
             foreach (dynamic entObj in targetEntities)
             {
                 Stopwatch partTimer = Stopwatch.StartNew();
-                List<HoleData> ents = extractor.ExtractHoles(entObj);
+                List<HoleData> partHoles = extractor.ExtractHoles(entObj);
                 string partName = TryGet(() => (string)entObj.name, "Unknown");
                 long partId = GetEntityId(entObj);
-                Console.WriteLine($"[TIME] hole extraction part={partName} id={partId}: {partTimer.ElapsedMilliseconds} ms, holes={ents.Count}");
-                if (ents.Count > 0)
+                Console.WriteLine($"[TIME] hole extraction part={partName} id={partId}: {partTimer.ElapsedMilliseconds} ms, holes={partHoles.Count}");
+                if (partHoles.Count > 0)
                 {
-                    holes.AddRange(ents);
+                    holes.AddRange(partHoles);
                 }
             }
             LogElapsed("hole extraction total", holeTimer);

@@ -13,20 +13,20 @@ namespace ICADAutoFasten
         /// </summary>
         private static SxBox BuildSearchBoxForEntities(IEnumerable<dynamic> targetEntities, double margin)
         {
-            bool has = false;
+            bool hasExtent = false;
             double minX = 0, minY = 0, minZ = 0, maxX = 0, maxY = 0, maxZ = 0;
 
             foreach (var ent in targetEntities ?? Enumerable.Empty<dynamic>())
             {
-                dynamic tm = GetEntityExtent(ent);
-                if (tm == null) continue;
-                double x = (double)tm.min.x, y = (double)tm.min.y, z = (double)tm.min.z;
-                double X = (double)tm.max.x, Y = (double)tm.max.y, Z = (double)tm.max.z;
+                dynamic extent = GetEntityExtent(ent);
+                if (extent == null) continue;
+                double x = (double)extent.min.x, y = (double)extent.min.y, z = (double)extent.min.z;
+                double X = (double)extent.max.x, Y = (double)extent.max.y, Z = (double)extent.max.z;
                 // The first extent seeds the bounds so the zero initial values never leak into the
                 // box.
-                if (!has)
+                if (!hasExtent)
                 {
-                    minX = x; minY = y; minZ = z; maxX = X; maxY = Y; maxZ = Z; has = true;
+                    minX = x; minY = y; minZ = z; maxX = X; maxY = Y; maxZ = Z; hasExtent = true;
                 }
                 else
                 {
@@ -35,8 +35,8 @@ namespace ICADAutoFasten
                 }
             }
 
-            // has stays false when every extent was null.
-            if (!has) return null;
+            // hasExtent stays false when every extent was null.
+            if (!hasExtent) return null;
             // Widening is done in double, then narrowed to float.
             return new SxBox()
             {

@@ -87,8 +87,8 @@ namespace ICADAutoFasten
 
                     // Lateral offset is measured across the clearance axis only, so a tap origin
                     // anywhere along that line passes.
-                    double latY = LateralDistance(clearance.Origin, tap.Origin, clearance.ZVector);
-                    if (latY > _coordTol) continue;
+                    double lateralDistance = LateralDistance(clearance.Origin, tap.Origin, clearance.ZVector);
+                    if (lateralDistance > _coordTol) continue;
 
                     var closestPair = FindClosestPointPair(preparedClearance.Points, preparedTap.Points);
                     if (closestPair == null) continue;
@@ -105,27 +105,27 @@ namespace ICADAutoFasten
                     {
                         Match = match,
                         EndpointGap = endDist,
-                        LateralDistance = latY
+                        LateralDistance = lateralDistance
                     });
                 }
             }
 
             // Greedy assignment: candidates are taken in ascending gap order and any whose
             // clearance or tap hole is already used is dropped.
-            var usedA = new HashSet<HoleData>();
-            var usedB = new HashSet<HoleData>();
+            var usedClearanceHoles = new HashSet<HoleData>();
+            var usedTapHoles = new HashSet<HoleData>();
             foreach (var candidate in candidates
                 .OrderBy(c => c.EndpointGap)
                 .ThenBy(c => c.LateralDistance))
             {
-                if (usedA.Contains(candidate.Match.ClearanceHole) ||
-                    usedB.Contains(candidate.Match.TapHole))
+                if (usedClearanceHoles.Contains(candidate.Match.ClearanceHole) ||
+                    usedTapHoles.Contains(candidate.Match.TapHole))
                 {
                     continue;
                 }
 
-                usedA.Add(candidate.Match.ClearanceHole);
-                usedB.Add(candidate.Match.TapHole);
+                usedClearanceHoles.Add(candidate.Match.ClearanceHole);
+                usedTapHoles.Add(candidate.Match.TapHole);
                 matches.Add(candidate.Match);
             }
 
