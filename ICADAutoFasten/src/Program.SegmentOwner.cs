@@ -18,22 +18,22 @@ namespace ICADAutoFasten
                                             dynamic partsNode = TryGet(() => wf != null ? ((dynamic)wf).getPartList() : null);
                                             if (partsNode == null) return null;
 
-                                            var secParents = new List<dynamic>();
+                                            var parts = new List<dynamic>();
                                             // getPartList may yield either an array of parts or a
                                             // single part, so both are put into one list.
                                             if (partsNode.GetType().IsArray)
                                             {
-                                                foreach (dynamic cp in (System.Collections.IEnumerable)partsNode)
-                                                    secParents.Add(cp);
+                                                foreach (dynamic item in (System.Collections.IEnumerable)partsNode)
+                                                    parts.Add(item);
                                             }
                                             else
                                             {
-                                                secParents.Add(partsNode);
+                                                parts.Add(partsNode);
                                             }
 
-                                            foreach (object rel in secParents)
+                                            foreach (object item in parts)
                                             {
-                                                var part = rel as SxEntPart;
+                                                var part = item as SxEntPart;
                                                 // Entries that are not SxEntPart are skipped.
                                                 if (part == null) continue;
 
@@ -54,7 +54,7 @@ namespace ICADAutoFasten
                                                     // wrapper object for the same segment still counts.
                                                     foreach (object s in (System.Collections.IEnumerable)listObj)
                                                     {
-                                                        if (s is SxEntSeg cp && cp.ID == targetSeg.ID)
+                                                        if (s is SxEntSeg seg && seg.ID == targetSeg.ID)
                                                             return part;
                                                     }
                                                 }
