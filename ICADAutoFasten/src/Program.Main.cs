@@ -19,7 +19,7 @@ namespace ICADAutoFasten
         {
             Console.WriteLine("=== ICADAutoFasten C# Tool ===");
             
-            // 1. 設定ファイル読み込み
+            // 設定ファイル読み込み
             BoltConfig config = null;
             Stopwatch stepTimer = Stopwatch.StartNew();
             try
@@ -45,7 +45,7 @@ namespace ICADAutoFasten
             // Clear cached detection state left over from a previous run in the same process.
             ResetDetectionCaches();
 
-            // 2. iCAD接続
+            // iCAD接続
             SxWF sxWf = null;
             stepTimer = Stopwatch.StartNew();
             try
@@ -237,7 +237,7 @@ namespace ICADAutoFasten
                 return;
             }
 
-            // 6. 穴情報を取得
+            // 穴情報を取得
             Console.WriteLine("穴情報を取得中...");
             Stopwatch holeTimer = Stopwatch.StartNew();
             var extractor = new HoleExtractor(config);
@@ -258,7 +258,7 @@ namespace ICADAutoFasten
             LogElapsed("hole extraction total", holeTimer);
             Console.WriteLine($"{holes.Count} 個の穴を検出しました。");
 
-            // 6.5 既存ボルト検出（再実行時の重複防止用）
+            // 既存ボルト検出（再実行時の重複防止用）
             double coordTol = Math.Max(config?.CoordTol ?? 0.5, 0.1);
             Stopwatch existingScanTimer = Stopwatch.StartNew();
             ExistingBoltScanResult existingScan = CollectExistingFastenerScan(sxWf, targetEntities, originalEntityIds);
@@ -272,7 +272,7 @@ namespace ICADAutoFasten
                     $"(origin={existingScan.Positions.Count}, bboxFallback={existingScan.BBoxes.Count})");
             }
 
-            // 8. 穴マッチング
+            // 穴マッチング
             var matcher = new ProximityMatcher(config?.CoordTol ?? 0.5, 0.95, config?.MaxAxialDistMm ?? 500.0, config?.ThinPlateThresholdRatio ?? 0.5, config?.StandardThreadEngagementRatio ?? 1.5, config?.ThinPlateThroughExtraMm ?? 2.0);
             // Any type other than Tap or Unknown is treated as a clearance hole; Unknown holes
             // never take part in matching.
@@ -297,7 +297,7 @@ namespace ICADAutoFasten
             Console.WriteLine($"Found {matches.Count} matching hole pairs (after selection filtering).");
             Console.WriteLine(new string('=', 30));
 
-            // 9. ボルト配置
+            // ボルト配置
             if (matches.Count > 0)
             {
                 Stopwatch placementTimer = Stopwatch.StartNew();
@@ -315,7 +315,7 @@ namespace ICADAutoFasten
                 // each review happens in its own dialog afterwards.
                 List<SizeMismatchItem> sizeMismatches = placer.PlaceBolts(matches, placementErrors);
 
-                // 9b. Handle size mismatch review (user can approve replacement by a different size)
+                // Handle size mismatch review (user can approve replacement by a different size)
                 if (sizeMismatches.Count > 0)
                 {
                     // Each mismatch the user approves is placed right away through the override
@@ -328,7 +328,7 @@ namespace ICADAutoFasten
                     }
                 }
                 
-                // 10. Show error review dialog if there are errors
+                // Show error review dialog if there are errors
                 if (placementErrors.Count > 0)
                 {
                     using (var errorForm = new PlacementErrorReviewForm(placementErrors))

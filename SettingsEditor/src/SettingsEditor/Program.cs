@@ -21,7 +21,7 @@ internal static class Program
         try
         {
             Application.EnableVisualStyles();
-            // Must also precede the first window, like line 17.
+            // Must also precede the first window, like SetUnhandledExceptionMode above.
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm());
         }
